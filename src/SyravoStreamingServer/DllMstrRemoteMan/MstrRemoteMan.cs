@@ -313,7 +313,7 @@ namespace DllMstrRemoteMan
             
             if( (m_nStatus == SERVICE_STATUS.TERMINATE) || (ResObj.m_nCommand == REQ_TYPE.UNREGISTER))
             {
-                m_SessCenter.DeleteSession( ResObj.m_nStorageUID);
+                m_SessCenter.DeleteSessionWithStorageUID( ResObj.m_nStorageUID);
             }
 
             return (Int32)RES_CODE.OK;
