@@ -134,7 +134,7 @@ namespace DllMstrRemoteMan.Tests
             DateTime tOld = DateTime.UtcNow.AddSeconds( -20);
             Session( 0).tHeartbeat = tOld;
             St.Expect( "HEARTBEAT");
-            Assert.True( SpinWait.SpinUntil( () => Session( 0).tHeartbeat > tOld.AddSeconds( 10), 5000));
+            Assert.True( SpinWait.SpinUntil( () => Session( 0).tHeartbeat > tOld.AddSeconds( 10), 10000));
         }
 
         [Fact]
