@@ -31,21 +31,17 @@ namespace NetServerLib
         public void DeleteSession( UInt32 nSessID)
         {
             BaseSession session = GetSession( nSessID);
-            if( session == null) return;
-
             lock( m_lstSession) m_lstSession.Remove( session);
-            session.DisConnect();
+            session?.DisConnect();
         }
 
         public void DeleteSessionAll()
         {
-            List<BaseSession> lstSession;
             lock( m_lstSession)
             {
-                lstSession  = new List<BaseSession>( m_lstSession);
+                Pause();
                 m_lstSession.Clear();
             }
-            lstSession.ForEach( s => s.DisConnect());
         }
 
         public void Lock()      { Monitor.Enter( m_lstSession); }
