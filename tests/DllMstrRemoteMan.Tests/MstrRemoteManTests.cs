@@ -125,6 +125,9 @@ namespace DllMstrRemoteMan.Tests
             St.strAnswer = "INVALID_PARAM";
             Send( GET_STATUS, 2);
             Assert.Equal( RES_CODE.INVALID_PARAM, Res( GET_STATUS, 2).m_nResCode);
+            Send( EVENT_SEARCH, 2);
+            Res( EVENT_SEARCH, 2);
+            Assert.NotNull( Session( 2));
         }
 
         [Fact]

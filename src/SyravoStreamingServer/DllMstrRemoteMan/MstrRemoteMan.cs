@@ -165,8 +165,8 @@ namespace DllMstrRemoteMan
             case REQ_TYPE.ARCHIVE_START                      : break;
             case REQ_TYPE.ARCHIVE_STOP                       : break;
 
-            case REQ_TYPE.EVENT_SEARCH                       :
-            case REQ_TYPE.EVENT_ALERT_SEARCH                 :
+            case REQ_TYPE.EVENT_SEARCH                       : break;
+            case REQ_TYPE.EVENT_ALERT_SEARCH                 : break;
             case REQ_TYPE.SESSION_LOGOUT                     :
                 m_SessCenter.DeleteSessionAll();
                 break;
