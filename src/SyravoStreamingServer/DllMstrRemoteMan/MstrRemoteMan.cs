@@ -1,7 +1,5 @@
 using System;
 using System.Threading;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices; 
 using CommonLib;
 using CommonLib.Units;
 using CommonLib.IManager;
@@ -352,7 +350,7 @@ namespace DllMstrRemoteMan
             return (Int32)RES_CODE.OK;
         }
 
-        protected override void Dispose([MarshalAsAttribute(UnmanagedType.U1)] Boolean t)
+        protected override void Dispose( Boolean t)
         {
             try
             {
