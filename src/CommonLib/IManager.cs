@@ -59,7 +59,7 @@ namespace CommonLib.IManager
         public abstract Int32 StopService();
         public abstract Int32 AcceptInput( IManInput Input);
 
-        protected virtual void Dispose( Boolean t)
+        protected virtual void Dispose( Boolean bDisposing)
         {
         }
 

@@ -350,18 +350,18 @@ namespace DllMstrRemoteMan
             return (Int32)RES_CODE.OK;
         }
 
-        protected override void Dispose( Boolean t)
+        protected override void Dispose( Boolean bDisposing)
         {
             try
             {
-                if( t)
+                if( bDisposing)
                 {
                     ReleaseInternal();
                 }
             }
             finally
             {
-                base.Dispose( t);
+                base.Dispose( bDisposing);
             }
         }
     }

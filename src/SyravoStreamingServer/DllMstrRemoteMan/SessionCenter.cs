@@ -100,7 +100,7 @@ namespace DllMstrRemoteMan
             m_ClientMan.Unlock();
         }
 
-        protected virtual void Dispose( Boolean t)
+        protected virtual void Dispose( Boolean bDisposing)
         {
         }
 
