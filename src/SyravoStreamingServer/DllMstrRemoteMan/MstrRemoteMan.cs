@@ -115,10 +115,10 @@ namespace DllMstrRemoteMan
                 }
                 break;
 
-            case REQ_TYPE.UPDATE_OBJECT: { return Res_UpdateObject( ResObj); } break;
+            case REQ_TYPE.UPDATE_OBJECT: { return Res_UpdateObject( ResObj); }
             case REQ_TYPE.ISCSI_CREATE                       : break;
             case REQ_TYPE.ISCSI_DELETE                       : break;                        
-            case REQ_TYPE.HEARTBEAT                          : return (Int32)RES_CODE.OK; break;
+            case REQ_TYPE.HEARTBEAT                          : return (Int32)RES_CODE.OK;
             case REQ_TYPE.TIME_SYNC                          : break;
             case REQ_TYPE.DIB_CONFIG_SET                     : break;
             case REQ_TYPE.GET_STATUS                         : break;
