@@ -37,10 +37,10 @@ namespace DllMstrRemoteMan
                 m_nManType          = MAN_TYPE.REMOTE_MAN;
                 m_SessCenter        = new SessionCenter();
 
-                m_RemoteServiceHeartbeatTimer   = new Timer( new TimerCallback(OnRemoteServiceHeartbeatSend));
+                m_RemoteServiceHeartbeatTimer   = new Timer( OnRemoteServiceHeartbeatSend);
                 m_RemoteServiceHeartbeatTimer.Change(0, HEARTBEAT_SEND_DURATION * MILLISECOND);
 
-                m_RemoteServiceCheckTimer       = new Timer( new TimerCallback(OnRemoteServiceHeartbeatCheck));
+                m_RemoteServiceCheckTimer       = new Timer( OnRemoteServiceHeartbeatCheck);
                 m_RemoteServiceCheckTimer.Change(0, HEARTBEAT_CHECK_DURATION * MILLISECOND);
 
                 bSuccess            = true;

@@ -74,7 +74,7 @@ namespace DllMstrRemoteMan
             {
                 if (((RemoteSession)s).nStorageUID == nUID)
                 {
-                    m_ClientMan.DeleteSession(((RemoteSession)s).nSessID);
+                    m_ClientMan.DeleteSession(s.nSessID);
                     break;
                 }
             }
